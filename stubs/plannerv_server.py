@@ -112,6 +112,8 @@ def copy(n, doc):
 
 def handler(store, keys, latest):
     class Api(BaseHTTPRequestHandler):
+        protocol_version = "HTTP/1.1"   # keeps connections open, as a web server does
+
         def answer(self, status, obj):
             data = json.dumps(obj, ensure_ascii=False).encode("utf-8")
             self.send_response(status)
