@@ -142,25 +142,22 @@ namespace PlannerV
 
         public static string ToInbox(Doc dayDoc, string id, Doc inboxDoc)
         {
-            var tasks = JsonHelper.GetList(dayDoc.Body, "tasks");
-            var x = ById(tasks, id);
-            if (x == null) return "gone";
-            var items = JsonHelper.GetList(inboxDoc.Body, "items");
-            if (items.Count >= MaxItems) return "full";
-            tasks.Remove(x);
-            items.Add(Copy(x, "t", "g", "note"));
-            return null;
+            return Move(JsonHelper.GetList(dayDoc.Body, "tasks"), id, JsonHelper.GetList(inboxDoc.Body, "items"), MaxItems);
         }
 
         public static string SendDay(Doc inboxDoc, string id, Doc dayDoc)
         {
-            var items = JsonHelper.GetList(inboxDoc.Body, "items");
-            var x = ById(items, id);
+            return Move(JsonHelper.GetList(inboxDoc.Body, "items"), id, JsonHelper.GetList(dayDoc.Body, "tasks"), MaxTasks);
+        }
+
+        // 업무와 할 일 사이 — 글·등급·메모만 옮긴다.
+        private static string Move(List<object> from, string id, List<object> to, int max)
+        {
+            var x = ById(from, id);
             if (x == null) return "gone";
-            var tasks = JsonHelper.GetList(dayDoc.Body, "tasks");
-            if (tasks.Count >= MaxTasks) return "full";
-            items.Remove(x);
-            tasks.Add(Copy(x, "t", "g", "note"));
+            if (to.Count >= max) return "full";
+            from.Remove(x);
+            to.Add(Copy(x, "t", "g", "note"));
             return null;
         }
 
