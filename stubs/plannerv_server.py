@@ -68,20 +68,17 @@ class Store:
             return {"docs": [copy(n, mine.get(n)) for n in names]}
 
     def put(self, key, args):
-        docs = docs_of(args)
-        for o in docs:
-            self.name(o)
+        named = [(self.name(o), o) for o in docs_of(args)]
+        for n, o in named:
             if not isinstance(o.get("v"), int) or not isinstance(o.get("body"), dict):
                 raise Bad()
         with self.lock:
             mine = self.mine(key)
-            stale = [copy(self.name(o), mine.get(self.name(o))) for o in docs
-                     if o["v"] != mine.get(self.name(o), {}).get("v", 0)]
+            stale = [copy(n, mine.get(n)) for n, o in named if o["v"] != mine.get(n, {}).get("v", 0)]
             if stale:
                 return 409, {"err": "conflict", "docs": stale}
             out = []
-            for o in docs:
-                n = self.name(o)
+            for n, o in named:
                 mine[n] = {"v": o["v"] + 1, "body": o["body"]}
                 out.append({"k": o["k"], "d": o["d"], "v": o["v"] + 1})
             self.save()
