@@ -51,6 +51,9 @@ namespace PlannerV
 
         public void Touch(Doc d) { d.Dirty = true; d.Gen++; }
 
+        // 서버 답의 {k, d} 가 가리키는 문서.
+        private Doc Of(Dictionary<string, object> o) { return Doc(JsonHelper.GetString(o, "k"), JsonHelper.GetString(o, "d")); }
+
         private static Dictionary<string, object> Name(Doc d)
         {
             return new Dictionary<string, object> { { "k", d.Kind }, { "d", d.Dkey } };
@@ -77,7 +80,7 @@ namespace PlannerV
             if (!r.Ok) return Fail(r);
             foreach (var o in JsonHelper.Items(JsonHelper.GetList(r.J, "docs")))
             {
-                var d = Doc(JsonHelper.GetString(o, "k"), JsonHelper.GetString(o, "d"));
+                var d = Of(o);
                 long v = JsonHelper.GetLong(o, "v");
                 if (!d.Dirty && v >= d.V)
                 {
@@ -93,7 +96,7 @@ namespace PlannerV
         // 충돌을 묻는 동안에도 부르기 중으로 쳐서 저장이 겹치지 않게 한다.
         public async Task<SaveState> Flush(bool together)
         {
-            if (_calls > 0) return SaveState.Busy;
+            if (!Idle) return SaveState.Busy;
             _calls++;
             try { return await Put(together); }
             finally { _calls--; }
@@ -115,7 +118,7 @@ namespace PlannerV
                 {
                     foreach (var o in JsonHelper.Items(JsonHelper.GetList(r.J, "docs")))
                     {
-                        var d = Doc(JsonHelper.GetString(o, "k"), JsonHelper.GetString(o, "d"));
+                        var d = Of(o);
                         d.V = JsonHelper.GetLong(o, "v");
                         d.Loaded = true;
                         int g;
@@ -131,7 +134,7 @@ namespace PlannerV
                 }
                 foreach (var o in JsonHelper.Items(JsonHelper.GetList(r.J, "docs")))
                 {
-                    var d = Doc(JsonHelper.GetString(o, "k"), JsonHelper.GetString(o, "d"));
+                    var d = Of(o);
                     d.V = JsonHelper.GetLong(o, "v");
                     if (AskConflict(d)) { d.Body = JsonHelper.GetDictionary(o, "body"); d.Dirty = false; Took++; }
                 }
