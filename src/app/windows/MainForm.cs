@@ -1303,7 +1303,7 @@ namespace PlannerV
         // ---------------- 가치·사명 ----------------
         private TabPage TabBase()
         {
-            var p = new TabPage(Localizer.T("가치·사명", "Values & mission")) { Padding = new Padding(8) };
+            var p = new TabPage(Localizer.T("가치·사명", "Values && mission")) { Padding = new Padding(8) };
             _tbMission.TextChanged += (s, e) => { if (!_painting) { BaseDoc.Body["mission"] = PlannerUtil.CutMulti(_tbMission.Text, 20000); Touch(BaseDoc); } };
             var gM = Group(Localizer.T("사명서", "Mission statement"), _tbMission);
 
