@@ -40,29 +40,75 @@ namespace PlannerV.Tests
             Tasks(b.Doc(k.Key, k.Value)).Add(PlannerUtil.NewTask("start task", "A"));
             await Save(b, b.Doc(k.Key, k.Value));
 
-            string conn = "";
-            string row = null;
+            string want = "A1 start task [" + Localizer.T("연결됨: ", "Connected: ") + Server.Name + "]";
+            Assert.Equal(want, Shown(0, f => Field<ListView>(f, "_lvTasks").Items.Cast<ListViewItem>().Select(it => it.SubItems[1].Text + " " + it.SubItems[2].Text)
+                .FirstOrDefault(t => t.EndsWith("start task")) + " [" + Field<ToolStripStatusLabel>(f, "_stConn").Text + "]", want));
+        }
+
+        private static T Field<T>(MainForm f, string name)
+        {
+            return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+        }
+
+        // Program 처럼 Application.Run 으로 띄우고, 탭을 고른 뒤 read 가 want 를 보이면(늦어도 20초) 닫는다. 마지막으로 읽은 글을 돌려준다.
+        private static string Shown(int tab, Func<MainForm, string> read, string want)
+        {
+            string seen = null;
             Server.OnUi(() =>
             {
-                // Program 처럼 Application.Run 으로 띄우고, 다 불러오면 닫는다.
                 using (var f = new MainForm(Server.Key, ""))
                 using (var timer = new Timer { Interval = 50 })
                 {
-                    var lv = (ListView)typeof(MainForm).GetField("_lvTasks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
-                    var st = (ToolStripStatusLabel)typeof(MainForm).GetField("_stConn", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+                    var tabs = Field<TabControl>(f, "_tabs");
                     var end = DateTime.Now.AddSeconds(20);
                     timer.Tick += (s, e) =>
                     {
-                        row = lv.Items.Cast<ListViewItem>().Select(it => it.SubItems[1].Text + " " + it.SubItems[2].Text).FirstOrDefault(t => t.EndsWith("start task"));
-                        conn = st.Text;
-                        if (row != null && conn.Contains(Server.Name) || DateTime.Now > end) { timer.Stop(); f.Close(); }
+                        if (tabs.SelectedIndex != tab) tabs.SelectedIndex = tab;
+                        seen = read(f);
+                        if (seen == want || DateTime.Now > end) { timer.Stop(); f.Close(); }
                     };
                     timer.Start();
                     Application.Run(f);
                 }
             });
-            Assert.True(row == "A1 start task", row + " [" + conn + "]");
-            Assert.Equal(Localizer.T("연결됨: ", "Connected: ") + Server.Name, conn);
+            return seen;
+        }
+
+        [Fact]
+        public async Task MonthCountsTasksDoneAndEventsOfEachDay()
+        {
+            var first = DateTime.Today.AddDays(1 - DateTime.Today.Day);
+            var ks = Enumerable.Range(0, 3).Select(i => Book.K("day", PlannerUtil.Ymd(first.AddDays(i)))).Where(k => k.Value != PlannerUtil.Today()).Take(2).ToArray();
+            var b = await Loaded(ks);
+            Doc d1 = b.Doc("day", ks[0].Value), d2 = b.Doc("day", ks[1].Value);
+            d1.Body["tasks"] = new List<object> { PlannerUtil.NewTask("t1", "A"), PlannerUtil.NewTask("t2", "B") };
+            PlannerUtil.SetState(Find(Tasks(d1), "t2"), "d");
+            Dictionary<string, object> Ev(string t) { return new Dictionary<string, object> { { "id", PlannerUtil.NewId() }, { "t", t } }; }
+            d1.Body["ev"] = new List<object> { Ev("e1") };
+            d2.Body["tasks"] = new List<object> { PlannerUtil.NewTask("t3", "A") };
+            d2.Body["ev"] = new List<object> { Ev("e2"), Ev("e3") };
+            await Save(b, d1, d2);
+
+            const string want = "2 1 1|1 0 2";
+            Assert.Equal(want, Shown(2, f => string.Join("|", ks.Select(k => Field<ListView>(f, "_lvMonthDays").Items.Cast<ListViewItem>().Where(it => (string)it.Tag == k.Value)
+                .Select(it => it.SubItems[1].Text + " " + it.SubItems[2].Text + " " + it.SubItems[3].Text).FirstOrDefault())), want));
+        }
+
+        [Fact]
+        public async Task ValuesAndMissionShowsTheMissionValuesAndRoles()
+        {
+            var k = Book.K("base", "main");
+            var b = await Loaded(k);
+            var d = b.Doc(k.Key, k.Value);
+            d.Body["mission"] = "my mission";
+            d.Body["values"] = new List<object> { new Dictionary<string, object> { { "id", PlannerUtil.NewId() }, { "n", "honesty" }, { "d", "say it" } } };
+            d.Body["roles"] = new List<object> { new Dictionary<string, object> { { "id", PlannerUtil.NewId() }, { "n", "father" } } };
+            await Save(b, d);
+
+            const string want = "my mission|honesty say it|father";
+            Assert.Equal(want, Shown(4, f => Field<TextBox>(f, "_tbMission").Text + "|"
+                + string.Join(",", Field<ListView>(f, "_lvValues").Items.Cast<ListViewItem>().Select(it => it.SubItems[0].Text + " " + it.SubItems[1].Text)) + "|"
+                + string.Join(",", Field<ListView>(f, "_lvRoles").Items.Cast<ListViewItem>().Select(it => it.Text)), want));
         }
 
         [Fact]
