@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -112,7 +113,7 @@ namespace PlannerV.Tests
         }
 
         [Fact]
-        public async Task ConnectNamesTheOwnerAndRefusesAnUnknownKey()
+        public async Task ConnectNamesTheOwnerRefusesAnUnknownKeyAndWarnsWhenTheKeyIsNotKept()
         {
             var me = new Dictionary<string, object> { { "app", "1.0" } };
             using (var api = new PvApi(Server.Key, Localizer.Ua, Localizer.Lang))
@@ -127,6 +128,35 @@ namespace PlannerV.Tests
                 Assert.Equal(401, r.Status);
                 Assert.Contains(Localizer.T("키", "key"), Msg.Err(r.Status, r.Err));
             }
+
+            // 키 폴더 자리에 파일이 있어 저장하지 못한다 — 키 창은 연결하고, 닫기 전에 알린다.
+            string cfg = Path.Combine(Path.GetTempPath(), PlannerUtil.NewId()), xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), who = null;
+            Directory.CreateDirectory(cfg);
+            File.WriteAllText(Path.Combine(cfg, "PlannerV"), "");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", cfg);
+            int warned = 0;
+            try
+            {
+                Server.OnUi(() =>
+                {
+                    using (var f = new KeyForm())
+                    using (var timer = new Timer { Interval = 50 })
+                    {
+                        var end = DateTime.Now.AddSeconds(20);
+                        timer.Tick += (s, e) =>
+                        {
+                            foreach (var o in Application.OpenForms.Cast<Form>().Where(o => o != f).ToList()) { warned++; o.Close(); }
+                            if (DateTime.Now > end) f.Close();
+                        };
+                        f.Shown += (s, e) => { f.Controls.OfType<TextBox>().Single().Text = Server.Key; ((Button)f.AcceptButton).PerformClick(); };
+                        timer.Start();
+                        if (f.ShowDialog() == DialogResult.OK) who = f.Who;
+                    }
+                });
+            }
+            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", xdg); Directory.Delete(cfg, true); }
+            Assert.Equal(Server.Name, who);
+            Assert.Equal(1, warned);
         }
 
         [Fact]

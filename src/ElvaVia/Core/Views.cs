@@ -94,7 +94,7 @@ namespace PlannerV
             if (IsDisposed || !Visible) return;
             _ok.Enabled = true; _msg.ForeColor = Color.FromArgb(180, 35, 24);
             if (!me.Ok) { _msg.Text = Msg.Err(me.Status, me.Err); return; }
-            if (!KeyStore.Save(key)) _msg.Text = Localizer.T("이 PC 에 키를 저장하지 못했어요. 이번 실행에서만 사용해요.", "Could not save the key on this PC. It works for this session only.");
+            if (!KeyStore.Save(key)) Msg.Warn(this, Localizer.T("이 PC 에 키를 저장하지 못했어요. 이번 실행에서만 사용해요.", "Could not save the key on this PC. It works for this session only."));
             Key = key; Who = JsonHelper.GetString(me.J, "name"); DialogResult = DialogResult.OK; Close();
         }
     }
