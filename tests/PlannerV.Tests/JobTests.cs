@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -43,8 +44,11 @@ namespace PlannerV.Tests
 
             string want = "A1 start task [" + Localizer.T("연결됨: ", "Connected: ") + Server.Name + "]";
             Assert.Equal(want, Shown(0, f => Field<ListView>(f, "_lvTasks").Items.Cast<ListViewItem>().Select(it => it.SubItems[1].Text + " " + it.SubItems[2].Text)
-                .FirstOrDefault(t => t.EndsWith("start task")) + " [" + Field<ToolStripStatusLabel>(f, "_stConn").Text + "]", want));
+                .FirstOrDefault(t => t.EndsWith("start task")) + " [" + Drawn(Field<ToolStripStatusLabel>(f, "_stConn").Text) + "]", want));
         }
+
+        // 밑줄 표시(&)를 읽는 칸에 그려지는 글 — & 하나는 빠지고 && 는 & 가 된다.
+        private static string Drawn(string text) { return Regex.Replace(text, "&(.)", "$1"); }
 
         private static T Field<T>(MainForm f, string name)
         {
@@ -230,6 +234,25 @@ namespace PlannerV.Tests
             Assert.Equal("C", PlannerUtil.Grade(sent));
             Assert.Equal("n", JsonHelper.GetString(sent, "note"));
             Assert.Null(Find(Tasks(f.Doc("day", kd.Value)), "back"));
+
+            // 창에서 고르고 "날짜로 보내기…" — 날짜 창은 기본값(오늘)으로 받고, 상태줄에 보낸 글이 그대로 보인다.
+            JsonHelper.GetList(f.Doc("inbox", "main").Body, "items").Add(new Dictionary<string, object> { { "id", PlannerUtil.NewId() }, { "t", "R&D" } });
+            await Save(f, f.Doc("inbox", "main"));
+            bool asked = false;
+            const string want = " · R&D";
+            Assert.Equal(want, Shown(5, w =>
+            {
+                var ask = Application.OpenForms.OfType<FieldForm>().FirstOrDefault();
+                if (ask != null) ((Button)ask.AcceptButton).PerformClick();
+                var it = Field<ListView>(w, "_lvInbox").Items.Cast<ListViewItem>().FirstOrDefault(o => o.SubItems[1].Text == "R&D");
+                if (!asked && ask == null && it != null)
+                {
+                    asked = it.Selected = true;
+                    w.BeginInvoke(new Action(() => typeof(MainForm).GetMethod("SendItem", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(w, null)));
+                }
+                string st = Drawn(Field<ToolStripStatusLabel>(w, "_stSave").Text);
+                return st.Substring(Math.Max(0, st.LastIndexOf(" · ")));
+            }, want));
         }
 
         [Fact]
@@ -239,7 +262,7 @@ namespace PlannerV.Tests
             var b = await Loaded(kg, kd);
             Doc goals = b.Doc("goals", "main"), day = b.Doc("day", kd.Value);
             var step = new Dictionary<string, object> { { "id", PlannerUtil.NewId() }, { "t", "step" } };
-            var goal = new Dictionary<string, object> { { "id", PlannerUtil.NewId() }, { "t", "goal" }, { "steps", new List<object> { step } } };
+            var goal = new Dictionary<string, object> { { "id", PlannerUtil.NewId() }, { "t", "goal" }, { "why", "R&D" }, { "steps", new List<object> { step } } };
             JsonHelper.GetList(goals.Body, "list").Add(goal);
             await Save(b, goals);
             Assert.Null(PlannerUtil.StepToDay(goal, step, day));
@@ -258,6 +281,9 @@ namespace PlannerV.Tests
                 var g = Find(JsonHelper.GetList(f.Doc("goals", "main").Body, "list"), "goal");
                 Assert.Equal(s == "d", JsonHelper.GetBool(Find(JsonHelper.GetList(g, "steps"), "step"), "d"));
             }
+
+            string why = Localizer.T("왜 중요한지: ", "Why: ") + "R&D";
+            Assert.Equal(why, Shown(3, f => { var l = Field<Label>(f, "_goalWhy"); return l.UseMnemonic ? Drawn(l.Text) : l.Text; }, why));
         }
 
         [Fact]

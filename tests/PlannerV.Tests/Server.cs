@@ -14,7 +14,7 @@ namespace PlannerV.Tests
     // 시험마다 쓰는 대역 서버(stubs/plannerv_server.py) — 빈 포트에 띄우고 PLANNERV_SITE 를 그리로 돌린다.
     public sealed class Server : IDisposable
     {
-        public const string Key = "pvk_0123456789abcdef0123456789abcdef01234567", Name = "Tester";
+        public const string Key = "pvk_0123456789abcdef0123456789abcdef01234567", Name = "Tester & Co";
         private readonly Process _p;
 
         public Server()
@@ -25,7 +25,7 @@ namespace PlannerV.Tests
             l.Stop();
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
-            _p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(dir, "stubs", "plannerv_server.py") + "\" --port " + port + " --key " + Key + "=" + Name)
+            _p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(dir, "stubs", "plannerv_server.py") + "\" --port " + port + " --key \"" + Key + "=" + Name + "\"")
                 { UseShellExecute = false, RedirectStandardOutput = true });
             _p.StandardOutput.ReadLine();   // 듣기 시작하면 한 줄 쓴다
             Environment.SetEnvironmentVariable("PLANNERV_SITE", "http://127.0.0.1:" + port + "/");

@@ -43,7 +43,7 @@ namespace PlannerV
         private readonly ListView _lvMonthDays = List((Localizer.T("날짜", "Date"), 110), (Localizer.T("업무", "Tasks"), 90), (Localizer.T("끝냄", "Done"), 70), (Localizer.T("일정", "Events"), 70));
         private readonly ListView _lvGoals = List((Localizer.T("목표", "Goal"), 260), (Localizer.T("기한", "Due"), 96), (Localizer.T("진행", "Progress"), 80));
         private readonly ListView _lvSteps = List((Localizer.T("중간 단계", "Step"), 300), (Localizer.T("기한", "Due"), 96), (Localizer.T("끝냄", "Done"), 60));
-        private readonly Label _goalWhy = new Label { Dock = DockStyle.Top, AutoSize = false, Height = 54, ForeColor = SystemColors.GrayText, Padding = new Padding(2, 4, 2, 4) };
+        private readonly Label _goalWhy = new Label { Dock = DockStyle.Top, AutoSize = false, UseMnemonic = false, Height = 54, ForeColor = SystemColors.GrayText, Padding = new Padding(2, 4, 2, 4) };
         private readonly TextBox _tbMission = Area(20000);
         private readonly ListView _lvValues = List((Localizer.T("가치", "Value"), 160), (Localizer.T("한 줄 설명", "Note"), 320));
         private readonly ListView _lvRoles = List((Localizer.T("역할", "Role"), 300));
@@ -140,10 +140,10 @@ namespace PlannerV
             return Version.TryParse(a, out va) && Version.TryParse(b, out vb) && va > vb;
         }
 
-        private void SetConn() { _stConn.Text = _who != "" ? Localizer.T("연결됨: ", "Connected: ") + _who : Localizer.T("연결 중", "Connecting"); }
+        private void SetConn() { _stConn.Text = _who != "" ? Localizer.T("연결됨: ", "Connected: ") + _who.Replace("&", "&&") : Localizer.T("연결 중", "Connecting"); }
         private void SetSave(string s, bool err = false)
         {
-            _stSave.Text = s;
+            _stSave.Text = s.Replace("&", "&&");   // 상태줄은 & 를 밑줄 표시로 읽는다
             _stSave.ForeColor = err ? Color.FromArgb(180, 35, 24) : SystemColors.ControlText;
         }
 
