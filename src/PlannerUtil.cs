@@ -10,7 +10,7 @@ namespace PlannerV
     // 옮기기는 끝나면 null, 아니면 화면에 알릴 낱말("full", "none", "same", 그 밖은 "gone")을 돌려준다.
     internal static class PlannerUtil
     {
-        private const int MaxTasks = 200, MaxItems = 500;
+        public const int MaxTasks = 200, MaxItems = 500;
 
         // --- 날짜 ---
         public static string Today() { return Ymd(DateTime.Today); }

@@ -593,7 +593,7 @@ namespace PlannerV
             string t = PlannerUtil.Cut(_addText.Text, 200);
             if (t == "") { _addText.Focus(); return; }
             var tasks = JsonHelper.GetList(DayDoc.Body, "tasks");
-            if (tasks.Count >= 200) { Msg.Warn(this, Localizer.T("하루 업무는 200개까지예요.", "Up to 200 tasks a day.")); return; }
+            if (tasks.Count >= PlannerUtil.MaxTasks) { Msg.Warn(this, Localizer.T("하루 업무는 200개까지예요.", "Up to 200 tasks a day.")); return; }
             var x = PlannerUtil.NewTask(t, (string)_addGrade.SelectedItem);
             tasks.Add(x);
             Touch(DayDoc);
@@ -1447,7 +1447,7 @@ namespace PlannerV
         private void EditItem(Dictionary<string, object> it)
         {
             string id = it == null ? null : JsonHelper.GetString(it, "id");
-            if (it == null && JsonHelper.GetList(InboxDoc.Body, "items").Count >= 500) { Msg.Warn(this, Localizer.T("모음은 500개까지예요.", "Up to 500 items.")); return; }
+            if (it == null && JsonHelper.GetList(InboxDoc.Body, "items").Count >= PlannerUtil.MaxItems) { Msg.Warn(this, Localizer.T("모음은 500개까지예요.", "Up to 500 items.")); return; }
             string t, g, note;
             using (var f = new FieldForm(it == null ? Localizer.T("할 일 넣기", "Add to-do") : Localizer.T("할 일 고치기", "Edit to-do"), 440))
             {
@@ -1460,7 +1460,7 @@ namespace PlannerV
             var items = JsonHelper.GetList(InboxDoc.Body, "items");
             if (id == null)
             {
-                if (items.Count >= 500) return;
+                if (items.Count >= PlannerUtil.MaxItems) return;
                 it = new Dictionary<string, object> { { "id", PlannerUtil.NewId() } }; items.Add(it);
             }
             else { it = ById(items, id); if (it == null) { Gone(); return; } }
