@@ -218,8 +218,7 @@ namespace PlannerV
         {
             if (!PlannerUtil.IsYmd(ymd)) return "";
             var d = PlannerUtil.ParseYmd(ymd);
-            string t = d.ToString(Localizer.Ko ? "M월 d일" : "MMM d", Localizer.Ko ? CultureInfo.GetCultureInfo("ko-KR") : CultureInfo.InvariantCulture);
-            return t;
+            return d.ToString(Localizer.Ko ? "M월 d일" : "MMM d", Localizer.Ko ? CultureInfo.GetCultureInfo("ko-KR") : CultureInfo.InvariantCulture);
         }
         private static string WdName(int i) { return (Localizer.Ko ? new[] { "월", "화", "수", "목", "금", "토", "일" }
             : new[] { "Mon", "Tue", "Wed", "Thu", "Fri", "Sat", "Sun" })[i]; }
@@ -713,13 +712,12 @@ namespace PlannerV
             var gr = new ToolStripMenuItem(Localizer.T("등급 바꾸기", "Change grade"));
             foreach (var g in new[] { "A", "B", "C" })
             {
-                string gg = g;
-                var mi = new ToolStripMenuItem(gg) { Checked = PlannerUtil.Grade(t) == gg };
+                var mi = new ToolStripMenuItem(g) { Checked = PlannerUtil.Grade(t) == g };
                 mi.Click += (a, b) => onTask(x =>
                 {
-                    if (PlannerUtil.Grade(x) == gg) return;
+                    if (PlannerUtil.Grade(x) == g) return;
                     var tasks = JsonHelper.GetList(DayDoc.Body, "tasks"); tasks.Remove(x);
-                    x["g"] = gg; tasks.Add(x);
+                    x["g"] = g; tasks.Add(x);
                 });
                 gr.DropDownItems.Add(mi);
             }
@@ -1056,14 +1054,13 @@ namespace PlannerV
             _lvMg.DoubleClick += (s, e) => EditMg(Sel(_lvMg));
             var gM = Group(Localizer.T("이번 달 목표", "Goals this month"), _lvMg, mgr);
 
-            _lvMonthDays.DoubleClick += async (s, e) =>
+            _lvMonthDays.DoubleClick += (s, e) =>
             {
                 if (_lvMonthDays.SelectedItems.Count <= 0) return;
                 var d = _lvMonthDays.SelectedItems[0].Tag as string;
                 if (d == null) return;
                 _day = d;
                 _tabs.SelectedIndex = 0;
-                await Task.CompletedTask;
             };
             var gD = Group(Localizer.T("날짜별 업무(두 번 누르면 그날로)", "Tasks by day (double-click to open)"), _lvMonthDays);
             var split = new SplitContainer { Dock = DockStyle.Fill };
